@@ -2,6 +2,7 @@ using DorriZa.Model;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Net.Http;
@@ -17,17 +18,17 @@ namespace DorriZa
     class Program
     {
         #region "Properties"
-        private static string api_key = "<api-key>";
-        private static string secret = "<api-secret>";
+        private static string api_key = ConfigurationManager.AppSettings["api_key"];
+        private static string secret = ConfigurationManager.AppSettings["secret"];
         /// <summary>
         /// Basic credential built once from api_key and secret joined by a colon. Only the token
         /// request uses it.
         /// </summary>
         private static string encoded = Convert.ToBase64String(Encoding.UTF8.GetBytes(api_key+":"+secret));
-        private static string username = "<username>";
-        private static string password = "<password>";
-        private static string authUrl = "https://api.trustpilot.com/v1/oauth/oauth-business-users-for-applications/accesstoken/";
-        private static string businessUnitID = "<business-unit-id>";
+        private static string username = ConfigurationManager.AppSettings["username"];
+        private static string password = ConfigurationManager.AppSettings["password"];
+        private static string authUrl = ConfigurationManager.AppSettings["authUrl"];
+        private static string businessUnitID = ConfigurationManager.AppSettings["businessUnitID"];
         private static string baseUrl = "https://api.trustpilot.com/v1/private/business-units/" + businessUnitID;
         private static string accessToken = null;
         public static ServiceReview serviceReview = null;
@@ -50,9 +51,7 @@ namespace DorriZa
             // get the same template, tags and send time.
             serviceReview = new ServiceReview(args[0]);
 
-            SqlConnection conn = new SqlConnection("Data Source=db-prod.example;" +
-               "Initial Catalog=Workspace;" +
-               "Integrated Security=SSPI;");
+            SqlConnection conn = new SqlConnection(ConfigurationManager.ConnectionStrings["Workspace"].ConnectionString);
             conn.Open();
 
             SqlCommand commandSelect = null;
@@ -140,7 +139,7 @@ namespace DorriZa
             using (var client = new HttpClient())
             {
                 client.BaseAddress = new Uri(baseUrl);
-                string invitationUrl = string.Format("https://invitations-api.trustpilot.com/v1/private/business-units/{0}/email-invitations", businessUnitID);
+                string invitationUrl = string.Format(ConfigurationManager.AppSettings["invitationUrl"], businessUnitID);
 
                 var requestMessage = new HttpRequestMessage()
                 {
