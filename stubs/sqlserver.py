@@ -57,8 +57,8 @@ def results(sql, params, done_kind):
         for row in rows:
             out += b"\xd1"
             for value in row:
-                data = str(value).encode("utf-16-le") if value is not None else None
-                out += b"\xff\xff" if data is None else struct.pack("<H", len(data)) + data
+                data = str(value).encode("utf-16-le")
+                out += b"\xff\xff" if value is None else struct.pack("<H", len(data)) + data
     return out + done(done_kind, 0x10, count)
 
 
