@@ -102,32 +102,40 @@ namespace DorriZa
             if (accessToken != null)
             {
 
-                using (SqlDataReader reader = commandSelect.ExecuteReader())
-                { 
-                    while (reader.Read())
-                    {
-                        String name = reader.GetString(0);
-                        String email = reader.GetString(1);
-                        // Addresses are collected here and updated only after the reader closes.
-                        // Without MARS, the connection cannot run the update while the reader is
-                        // open.
-                        tempList.Add(email);
-                        var costumer = new Costumer(email, name, serviceReview);
-                        var costumerSerialized = JsonConvert.SerializeObject(costumer, new JsonSerializerSettings
-                        {
-                            NullValueHandling = NullValueHandling.Ignore,
-                        });
-                        // Invitations are sent one at a time, in reader order.
-                        SendInvitations(costumerSerialized).Wait();
-                    }
-                    reader.Close();
-                }
-
-                // Rows are stamped only after every send in the loop has completed.
-                foreach (string item in tempList)
+                try
                 {
-                    commandUpdate.Parameters[0].Value = item;
-                    commandUpdate.ExecuteNonQuery();
+                    using (SqlDataReader reader = commandSelect.ExecuteReader())
+                    { 
+                        while (reader.Read())
+                        {
+                            String name = reader.IsDBNull(0) ? null : reader.GetString(0);
+                            // A NULL address gets no invitation.
+                            if (reader.IsDBNull(1))
+                                continue;
+                            String email = reader.GetString(1);
+                            var costumer = new Costumer(email, name, serviceReview);
+                            var costumerSerialized = JsonConvert.SerializeObject(costumer, new JsonSerializerSettings
+                            {
+                                NullValueHandling = NullValueHandling.Ignore,
+                            });
+                            // Invitations are sent one at a time, in reader order.
+                            // Addresses are collected here and updated only after the reader closes.
+                            // Without MARS, the connection cannot run the update while the reader is
+                            // open. An address that the service refuses is left for the next run.
+                            if (SendInvitations(costumerSerialized).Result != null)
+                                tempList.Add(email);
+                        }
+                        reader.Close();
+                    }
+                }
+                finally
+                {
+                    // Rows are stamped only after the loop, also when a send threw partway.
+                    foreach (string item in tempList)
+                    {
+                        commandUpdate.Parameters[0].Value = item;
+                        commandUpdate.ExecuteNonQuery();
+                    }
                 }
             }
 
@@ -152,8 +160,9 @@ namespace DorriZa
 
                 var response = await client.SendAsync(requestMessage);
        
-                // Returns the request's text, not the response.
-                return requestMessage.ToString();
+                // Returns the request's text, not the response, or null when the service answers
+                // with an error status.
+                return response.IsSuccessStatusCode ? requestMessage.ToString() : null;
             }
         }
 

@@ -1,13 +1,16 @@
 #!/usr/bin/env python3
 """Stand-in for the review service's token and invitation endpoints, so that DorriZa runs where
-the service cannot be reached. It prints each invitation it takes as one line of JSON.
-Usage: python3 stubs/invitations_api.py PORT API_KEY SECRET USERNAME PASSWORD"""
-import base64, http.server, json, re, secrets, sys, urllib.parse
+the service cannot be reached. It prints each invitation it takes as one line of JSON, refuses one
+whose consumerEmail has no @, and past STOP_AFTER invitations closes each connection unanswered,
+as a lost network would.
+Usage: python3 stubs/invitations_api.py PORT API_KEY SECRET USERNAME PASSWORD [STOP_AFTER]"""
+import base64, http.server, itertools, json, re, secrets, sys, urllib.parse
 
 TOKEN_PATH = "/v1/oauth/oauth-business-users-for-applications/accesstoken/Token"
 INVITATIONS = re.compile(r"/v1/private/business-units/([^/]+)/email-invitations")
 port, api_key, secret, username, password = sys.argv[1:6]
-tokens = set()
+stop_after = int(sys.argv[6]) if len(sys.argv) > 6 else float("inf")
+tokens, invitations = set(), itertools.count(1)
 
 
 class Service(http.server.BaseHTTPRequestHandler):
@@ -33,8 +36,14 @@ class Service(http.server.BaseHTTPRequestHandler):
             else:
                 self.answer(401, {"error": "invalid_grant"})
         elif invitation and scheme == "Bearer" and credential in tokens:
-            print(json.dumps({"businessUnitId": invitation[1], "body": json.loads(body)}), flush=True)
-            self.answer(202, {})
+            invite = json.loads(body)
+            if next(invitations) > stop_after:
+                return
+            elif "@" not in invite["consumerEmail"]:
+                self.answer(400, {"error": "invalid consumerEmail"})
+            else:
+                print(json.dumps({"businessUnitId": invitation[1], "body": invite}), flush=True)
+                self.answer(202, {})
         else:
             self.answer(401 if invitation else 404, {"error": "unauthorized" if invitation else "not found"})
 

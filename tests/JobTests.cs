@@ -23,11 +23,13 @@ namespace DorriZa.Tests
         static readonly XDocument Config = XDocument.Load(Path.Combine(Root, "stubs", "DorriZa.dll.config"));
         static readonly string ConnectionString = Config.Descendants("add").First().Attribute("connectionString").Value + "Pooling=false;";
         static readonly string[] Tables = { "[elh].[Velkomstbrev]", "[fiber].[Velkomstbrev]", "[elh].[Henvendelser]", "[fiber].[Henvendelser]" };
-        // Velkomstbrev rows; the Henvendelser tables get those with Privat and an Email.
+        // Velkomstbrev rows; the Henvendelser tables get those with Privat and an Email that is not
+        // empty. The service refuses "ugyldig".
         static readonly (string Name, string Email, bool Privat, string Stamp)[] Rows =
         {
             ("Bo B", "bo@example.dk", true, null), ("Bo A", "bo@example.dk", true, null), ("Bo C", "bo@example.dk", true, Old),
             ("Cy", "cy@example.dk", true, null), ("Firma", "firma@example.dk", false, null), ("Tom", "", true, null), ("Old", "old@example.dk", true, Old),
+            (null, null, true, null), ("Ugyldig", "ugyldig", true, null),
         };
         readonly Process sql;
         Process api;
@@ -41,13 +43,13 @@ namespace DorriZa.Tests
             foreach (var table in Tables)
                 foreach (var row in table.EndsWith("[Velkomstbrev]") ? Rows : Rows.Where(r => r.Privat && r.Email != ""))
                     Execute($"INSERT INTO [Workspace].{table} VALUES (@name, @email, {(table.EndsWith("[Velkomstbrev]") ? "@privat, " : "")}@stamp)",
-                        ("@name", row.Name), ("@email", row.Email), ("@privat", row.Privat), ("@stamp", (object)row.Stamp ?? DBNull.Value));
+                        ("@name", row.Name), ("@email", row.Email), ("@privat", row.Privat), ("@stamp", row.Stamp));
         }
 
         static string Setting(string key) => Config.Descendants("add").Single(add => (string)add.Attribute("key") == key).Attribute("value").Value;
 
-        static Process Api(string password) =>
-            StandIn(new Uri(Setting("authUrl")).Port, "invitations_api.py", Setting("api_key"), Setting("secret"), Setting("username"), password);
+        static Process Api(string password, params string[] stopAfter) =>
+            StandIn(new Uri(Setting("authUrl")).Port, "invitations_api.py", new[] { Setting("api_key"), Setting("secret"), Setting("username"), password }.Concat(stopAfter).ToArray());
 
         static Process StandIn(int port, string script, params string[] arguments)
         {
@@ -68,7 +70,7 @@ namespace DorriZa.Tests
             {
                 conn.Open();
                 foreach (var (name, value) in parameters)
-                    command.Parameters.AddWithValue(name, value);
+                    command.Parameters.AddWithValue(name, value ?? DBNull.Value);
                 var rows = new List<string[]>();
                 using (var reader = command.ExecuteReader())
                     while (reader.Read())
@@ -82,13 +84,13 @@ namespace DorriZa.Tests
             Tables.Select(table => Execute($"SELECT * FROM [Workspace].{table}").Select(row => (row[1], row.Last())).ToList()).ToArray();
 
         /// <summary>Runs the program; gives what it printed and the invitations that invitations_api.py took.</summary>
-        (string, List<JObject>) Run(params string[] arguments)
+        (string, List<JObject>) Run(int exitCode, params string[] arguments)
         {
             using (var program = Process.Start(new ProcessStartInfo("dotnet", arguments.Prepend("DorriZa.dll")) { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true }))
             {
                 var output = program.StandardOutput.ReadToEnd().Trim();
                 program.WaitForExit();
-                Assert.Equal(0, program.ExitCode);
+                Assert.Equal(exitCode, program.ExitCode);
                 api.Kill();
                 return (output, api.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(JObject.Parse).ToList());
             }
@@ -97,7 +99,7 @@ namespace DorriZa.Tests
         void AssertNothingDone(string message, params string[] arguments)
         {
             var before = Stamps();
-            var (output, sent) = Run(arguments);
+            var (output, sent) = Run(0, arguments);
             Assert.Equal(message, output);
             Assert.Empty(sent);
             Assert.Equal(before, Stamps());
@@ -126,6 +128,18 @@ namespace DorriZa.Tests
             AssertNothingDone("", "NyKundeEl");
         }
 
+        [Fact]
+        public void SendThatThrowsStillStampsTheAddressesSentBeforeIt()
+        {
+            api.Kill();
+            api.WaitForExit();
+            api = Api(Setting("password"), "1");
+            // The second send gets no answer, so the program ends on the unhandled exception (134).
+            var (_, sent) = Run(134, "HenvendelseEl");
+            Assert.Single(sent);
+            Assert.Equal(new[] { "bo@example.dk" }, Stamps()[2].Where(row => row.Stamp != null && row.Stamp != Old).Select(row => row.Email).Distinct());
+        }
+
         [Theory]
         [InlineData("NyKundeEl", 0, "58f9b9c7063ea20a0cb10c5f", "El", 5)]
         [InlineData("NyKundeFiber", 1, "5ddcfca6dcec84000128e9fd", "Fiber", 14)]
@@ -134,7 +148,7 @@ namespace DorriZa.Tests
         public void TemplateInvitesEachAddressOnceAndStampsItsRows(string template, int table, string templateId, string tag, int? days)
         {
             var before = Stamps();
-            var (output, sent) = Run(template);
+            var (output, sent) = Run(0, template);
             Assert.Equal("", output);
             var bodies = sent.OrderBy(invitation => (string)invitation["body"]["consumerEmail"]).Select(invitation => (JObject)invitation["body"]).ToList();
             Assert.Equal(new[] { ("bo@example.dk", "Bo A"), ("cy@example.dk", "Cy") }, bodies.Select(body => ((string)body["consumerEmail"], (string)body["consumerName"])));
