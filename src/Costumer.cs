@@ -23,7 +23,7 @@ namespace DorriZa
 
         /// <summary>
         /// Uses the email as the reference number. The sender fields stay null and are left out of
-        /// the JSON, because DoIt ignores nulls.
+        /// the JSON, because InviteAndStamp ignores nulls.
         /// </summary>
         public Costumer(String _consumerEmail, String _consumerName, Model.ServiceReview _serviceReviewInvitation)
         {

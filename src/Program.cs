@@ -82,19 +82,19 @@ namespace DorriZa
                 commandUpdate = new SqlCommand("UPDATE [Workspace].[fiber].[Henvendelser] SET Invited = GETDATE() WHERE [Email] = @email AND Invited IS NULL", conn);
             }
 
-            // The parameter is created once with a dummy value. DoIt reuses it through
+            // The parameter is created once with a dummy value. InviteAndStamp reuses it through
             // Parameters[0] and overwrites the value for each address.
             commandUpdate.Parameters.AddWithValue("@email", "abc");
 
             // Blocks until every send and update is finished, so the connection is not closed
             // under them.
-            DoIt(username, password, conn, commandSelect, commandUpdate).Wait();          
+            InviteAndStamp(username, password, conn, commandSelect, commandUpdate).Wait();          
 
             conn.Close();
             
         }
 
-        private static async Task<int> DoIt(string username, string password, SqlConnection conn, SqlCommand commandSelect, SqlCommand commandUpdate)
+        private static async Task<int> InviteAndStamp(string username, string password, SqlConnection conn, SqlCommand commandSelect, SqlCommand commandUpdate)
         {
             // If no token is obtained, nothing is sent and no row is marked.
             accessToken = await GetAccessToken(username, password);
@@ -192,7 +192,7 @@ namespace DorriZa
                     var content_response = await response.Content.ReadAsStringAsync();
 
                     dynamic o = JsonConvert.DeserializeObject(content_response);
-                    // If the reply has no access_token, this is null and DoIt sends nothing.
+                    // If the reply has no access_token, this is null and InviteAndStamp sends nothing.
                     accessToken = o.access_token;
                 }
             }
