@@ -98,7 +98,7 @@ namespace DorriZa
         {
             // If no token is obtained, nothing is sent and no row is marked.
             accessToken = await GetAccessToken(username, password);
-            List <string> tempList = new List<string>();
+            List <string> sentEmails = new List<string>();
             if (accessToken != null)
             {
 
@@ -123,7 +123,7 @@ namespace DorriZa
                             // Without MARS, the connection cannot run the update while the reader is
                             // open. An address that the service refuses is left for the next run.
                             if (SendInvitations(costumerSerialized).Result != null)
-                                tempList.Add(email);
+                                sentEmails.Add(email);
                         }
                         reader.Close();
                     }
@@ -131,7 +131,7 @@ namespace DorriZa
                 finally
                 {
                     // Rows are stamped only after the loop, also when a send threw partway.
-                    foreach (string item in tempList)
+                    foreach (string item in sentEmails)
                     {
                         commandUpdate.Parameters[0].Value = item;
                         commandUpdate.ExecuteNonQuery();
