@@ -122,7 +122,7 @@ namespace DorriZa
                             // Addresses are collected here and updated only after the reader closes.
                             // Without MARS, the connection cannot run the update while the reader is
                             // open. An address that the service refuses is left for the next run.
-                            if (SendInvitations(costumerSerialized).Result != null)
+                            if (SendInvitation(costumerSerialized).Result != null)
                                 sentEmails.Add(email);
                         }
                         reader.Close();
@@ -142,7 +142,7 @@ namespace DorriZa
             return 0;
         }
 
-        private static async Task<string> SendInvitations(string costumerSerialized)
+        private static async Task<string> SendInvitation(string costumerSerialized)
         {
             using (var client = new HttpClient())
             {
